@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Applent_HID;
-using ctlAT42XCommunication;
 using Xunit;
 
 namespace ctlAT42XCommunication.Tests
