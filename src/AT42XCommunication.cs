@@ -295,7 +295,7 @@ namespace ctlAT42XCommunication
         public string GetPrsc()
         {
             string str = "";
-            str = myApplentHID.GetData("syst:prsc");
+            str = myApplentHID.GetData("syst:prsc?");
             return str;
         }
 

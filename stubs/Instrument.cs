@@ -88,8 +88,8 @@ namespace Applent_HID
         }
 
         /// <summary>
-        /// "name value" stores value under name, "syst:save" keeps the current values, and any
-        /// other text asks for the value of its name. Only a query has an answer.
+        /// "name value" stores value under name, "syst:save" keeps the current values, and "name?"
+        /// asks for the value of name. Only a query has an answer.
         /// </summary>
         internal string Receive(string text)
         {
@@ -104,10 +104,11 @@ namespace Applent_HID
                 savedValues = new Dictionary<string, string>(values);
                 return "";
             }
-            if (text.EndsWith("?"))
+            if (!text.EndsWith("?"))
             {
-                text = text.Substring(0, text.Length - 1);
+                return "";
             }
+            text = text.Substring(0, text.Length - 1);
             string value;
             if (values.TryGetValue(text, out value))
             {
