@@ -323,13 +323,19 @@ namespace ctlAT42XCommunication
                             {
                                 // 打开成功
                                 _devicestate = "attached";
-                                ChangeState(this, new AT42XStateChangeEventArgs(_devicestate));
+                                if (ChangeState != null)
+                                {
+                                    ChangeState(this, new AT42XStateChangeEventArgs(_devicestate));
+                                }
                             }
                             else
                             {
                                 // 打开失败
                                 _devicestate = "detached";
-                                ChangeState(this, new AT42XStateChangeEventArgs(_devicestate));
+                                if (ChangeState != null)
+                                {
+                                    ChangeState(this, new AT42XStateChangeEventArgs(_devicestate));
+                                }
                             }
                         }
                     }
@@ -340,7 +346,10 @@ namespace ctlAT42XCommunication
                         if (myApplentHID.DeviceNameMatch(m.LParam))
                         {
                             _devicestate = "detached";
-                            ChangeState(this, new AT42XStateChangeEventArgs(_devicestate));
+                            if (ChangeState != null)
+                            {
+                                ChangeState(this, new AT42XStateChangeEventArgs(_devicestate));
+                            }
                         }
                     }
                 }
@@ -356,6 +365,10 @@ namespace ctlAT42XCommunication
             if (disposing && (components != null))
             {
                 components.Dispose();
+            }
+            if (disposing)
+            {
+                myApplentHID.CloseApplentHID();
             }
             base.Dispose(disposing);
         }
