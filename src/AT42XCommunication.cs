@@ -108,9 +108,7 @@ namespace ctlAT42XCommunication
         {
             // Query getters return whatever GetData yields for the command text. Nothing is parsed
             // or checked here.
-            string str = "";
-            str = myApplentHID.GetData("idn?");
-            return str;
+            return myApplentHID.GetData("idn?");
         }
 
         /// <summary>
@@ -118,9 +116,7 @@ namespace ctlAT42XCommunication
         /// </summary>
         public string GetFetc()
         {
-            string str = "";
-            str = myApplentHID.GetData("fetc?");
-            return str;
+            return myApplentHID.GetData("fetc?");
         }
 
         /// <summary>
@@ -138,9 +134,7 @@ namespace ctlAT42XCommunication
         /// </summary>
         public string GetDispModel()
         {
-            string str = "";
-            str = myApplentHID.GetData("model?");
-            return str;
+            return myApplentHID.GetData("model?");
         }
 
         /// <summary>
@@ -156,9 +150,7 @@ namespace ctlAT42XCommunication
         /// </summary>
         public string GetRate()
         {
-            string str = "";
-            str = myApplentHID.GetData("rate?");
-            return str;
+            return myApplentHID.GetData("rate?");
         }
 
         /// <summary>
@@ -174,9 +166,7 @@ namespace ctlAT42XCommunication
         /// </summary>
         public string GetKeyLock()
         {
-            string str = "";
-            str = myApplentHID.GetData("syst:keyl?");
-            return str;
+            return myApplentHID.GetData("syst:keyl?");
         }
 
         /// <summary>
@@ -192,9 +182,7 @@ namespace ctlAT42XCommunication
         /// </summary>
         public string GetBeep()
         {
-            string str = "";
-            str = myApplentHID.GetData("beep?");
-            return str;
+            return myApplentHID.GetData("beep?");
         }
 
         /// <summary>
@@ -210,9 +198,7 @@ namespace ctlAT42XCommunication
         /// </summary>
         public string GetUnit()
         {
-            string str = "";
-            str = myApplentHID.GetData("unit?");
-            return str;
+            return myApplentHID.GetData("unit?");
         }
 
         /// <summary>
@@ -228,9 +214,7 @@ namespace ctlAT42XCommunication
         /// </summary>
         public string GetChan()
         {
-            string str = "";
-            str = myApplentHID.GetData("chanon?");
-            return str;
+            return myApplentHID.GetData("chanon?");
         }
 
         /// <summary>
@@ -246,9 +230,7 @@ namespace ctlAT42XCommunication
         /// </summary>
         public string GetHigh()
         {
-            string str = "";
-            str = myApplentHID.GetData("high?");
-            return str;
+            return myApplentHID.GetData("high?");
         }
 
         /// <summary>
@@ -264,9 +246,7 @@ namespace ctlAT42XCommunication
         /// </summary>
         public string GetLow()
         {
-            string str = "";
-            str = myApplentHID.GetData("low?");
-            return str;
+            return myApplentHID.GetData("low?");
         }
 
         /// <summary>
@@ -284,9 +264,7 @@ namespace ctlAT42XCommunication
         /// </summary>
         public string GetSn()
         {
-            string str = "";
-            str = myApplentHID.GetData("syst:sn?");
-            return str;
+            return myApplentHID.GetData("syst:sn?");
         }
 
         /// <summary>
@@ -294,9 +272,7 @@ namespace ctlAT42XCommunication
         /// </summary>
         public string GetPrsc()
         {
-            string str = "";
-            str = myApplentHID.GetData("syst:prsc?");
-            return str;
+            return myApplentHID.GetData("syst:prsc?");
         }
 
         /// <summary>
